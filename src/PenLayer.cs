@@ -505,7 +505,7 @@ public class PenLayer : Grid
             da.IgnorePressure = true;
             // The replacement is a two-point stroke from the smallest to the largest projection
             // along the edge.
-            var line = new Stroke(new StylusPointCollection { new(p1.X, p1.Y), new(p2.X, p2.Y) }, da);
+            var line = new Stroke(new StylusPointCollection { new StylusPoint(p1.X, p1.Y), new StylusPoint(p2.X, p2.Y) }, da);
             // The freehand stroke's own step is already on the stack, so it is reopened and the
             // swap joins it.
             BeginBatch(true);

@@ -9,9 +9,6 @@ using System.Windows.Media;
 
 namespace NorbeNor;
 
-/// <summary>Seçili öğeye uygulanan tek özellik değişikliği.</summary>
-public enum StyleChange { Renk, Kalinlik, Opaklik, Dolgu, Cerceve }
-
 public static class Restyle
 {
     /// <summary>

@@ -63,7 +63,7 @@ namespace NorbeNor
         /// 12, and width 5 gives 20.
         /// </summary>
         double HeadLength => Math.Max(12, DrawingAttributes.Width * 4);
-        bool HeadAtEnd => Heads is ArrowHeads.Son or ArrowHeads.IkiUcta;
+        bool HeadAtEnd => Heads is ArrowHeads.Sonda or ArrowHeads.IkiUcta;
         bool HeadAtStart => Heads is ArrowHeads.Basta or ArrowHeads.IkiUcta;
 
         public Geometry Outline()
