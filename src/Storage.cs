@@ -2,7 +2,7 @@
  * Keeps the program's settings, bookmarks and visit history as JSON files under Dir. Load reads
  * them, and a missing or broken file gives its defaults. SaveAll writes all three; SaveSoon writes
  * them once after a short pause, so a burst of changes costs one write. Changed is raised when the
- * bookmarks change.
+ * bookmarks change or the history is cleared.
  */
 using System.IO;
 using System.Text.Json;
@@ -144,6 +144,7 @@ public static class Storage
             History.Clear();
             Write("history.json", History);
         }
+        Changed?.Invoke();
     }
 
     static void BookmarksChanged()
