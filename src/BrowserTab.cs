@@ -75,7 +75,7 @@ public class BrowserTab
         };
         core.DocumentTitleChanged += (_, _) =>
         {
-            Title = string.IsNullOrWhiteSpace(core.DocumentTitle) || BlankPage.IsBlank(Url) ? "Yeni sekme" : core.DocumentTitle;
+            Title = string.IsNullOrWhiteSpace(core.DocumentTitle) ? "Yeni sekme" : core.DocumentTitle;
             UpdateHeader();
         };
         core.SourceChanged += (_, _) => StateChanged?.Invoke(this);
@@ -92,11 +92,7 @@ public class BrowserTab
         await ApplyVideoBackAsync();
     }
 
-    public void Navigate(string url)
-    {
-        try { Core?.Navigate(url); }
-        catch (ArgumentException) { Core?.Navigate("https://www.google.com/search?q=" + Uri.EscapeDataString(url)); }
-    }
+    public void Navigate(string url) => Core?.Navigate(url);
 
     public void SetActive(bool active)
     {
