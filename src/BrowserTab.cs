@@ -17,6 +17,7 @@ public class BrowserTab
     readonly MainWindow _owner;
     readonly TextBlock _title = new() { TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
     readonly TextBlock _busy = new() { Text = "\uE895", FontFamily = UI.IconFont, FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
+    readonly Button _close = UI.IconButton("\uE711", "Sekmeyi kapat (Ctrl+W)", 10);
     string? _adScriptId, _videoId;
 
     public WebView2 View { get; } = new();
@@ -35,12 +36,11 @@ public class BrowserTab
     public BrowserTab(MainWindow owner)
     {
         _owner = owner;
-        var close = UI.IconButton("\uE711", "Sekmeyi kapat (Ctrl+W)", 10);
-        close.Width = 26; close.Height = 26;
-        close.Click += (_, _) => _owner.CloseTab(this);
+        _close.Width = 26; _close.Height = 26;
+        _close.Click += (_, _) => _owner.CloseTab(this);
         var row = new DockPanel();
-        DockPanel.SetDock(close, Dock.Right);
-        row.Children.Add(close);
+        DockPanel.SetDock(_close, Dock.Right);
+        row.Children.Add(_close);
         row.Children.Add(_busy);
         row.Children.Add(_title);
         Header.Child = row;
@@ -99,6 +99,7 @@ public class BrowserTab
         Header.Tag = active;
         Header.SetResourceReference(Border.BackgroundProperty, active ? ThemeKeys.TabActive : ThemeKeys.TabInactive);
         Header.SetResourceReference(TextElement.ForegroundProperty, active ? ThemeKeys.TabText : ThemeKeys.TabInactiveText);
+        _close.SetResourceReference(Control.ForegroundProperty, active ? ThemeKeys.TabText : ThemeKeys.TabInactiveText);
         UpdateVisibility();
     }
 

@@ -35,6 +35,7 @@ public class PenBar : Border
     // Araca göre gösterilen seçenek grupları
     readonly StackPanel _pressure, _erase, _shape, _line, _heads, _fill, _text, _selection, _opacity;
     PenLayer? _layer;
+    bool _syncing;   // katman değişince denetimler onun durumuna getirilirken katmana geri yazılmaz
 
     public event Action? SaveRequested, CloseRequested, NewPageRequested;
 
@@ -52,6 +53,7 @@ public class PenBar : Border
         foreach (var (tool, glyph, tip) in Tools)
         {
             var b = UI.IconButton(glyph, tip);
+            b.SetResourceReference(Control.ForegroundProperty, ThemeKeys.ToolbarText);
             b.Click += (_, _) => { _opt.Tool = tool; Changed(null); };
             _toolButtons[tool] = b;
             row.Children.Add(b);
@@ -112,7 +114,7 @@ public class PenBar : Border
         row.Children.Add(_selection);
         row.Children.Add(Gap());
 
-        _paper = Combo("Kâğıt", Paper.All, 0, i => _layer?.SetPaper(Paper.All[i]));
+        _paper = Combo("Kâğıt", Paper.All, 0, i => { if (!_syncing) _layer?.SetPaper(Paper.All[i]); });
         _ruler = Check("Cetvel", false, v => { if (_layer != null) _layer.RulerVisible = v; });
         _unit = Combo("Cetvel birimi", Ruler.Units, 0, i => { if (_layer != null) _layer.Ruler.Unit = Ruler.Units[i]; });
         row.Children.Add(Group(_paper, _ruler, _unit));
@@ -139,9 +141,11 @@ public class PenBar : Border
             Visibility = value == null ? Visibility.Collapsed : Visibility.Visible;
             if (value == null) return;
             value.HistoryChanged += UpdateHistory;
+            _syncing = true;
             _paper.SelectedIndex = Math.Max(0, Array.IndexOf(Paper.All, value.PaperName));
             _ruler.IsChecked = value.RulerVisible;
             _unit.SelectedIndex = Math.Max(0, Array.IndexOf(Ruler.Units, value.Ruler.Unit));
+            _syncing = false;
             value.Apply(_opt);
             UpdateHistory();
         }
@@ -162,7 +166,7 @@ public class PenBar : Border
         var t = _opt.Tool;
         foreach (var (tool, b) in _toolButtons)
         {
-            if (tool == t) b.SetResourceReference(BackgroundProperty, ThemeKeys.ProgramButton);
+            if (tool == t) b.SetResourceReference(Control.BackgroundProperty, ThemeKeys.ProgramButton);
             else b.Background = Brushes.Transparent;
         }
         Show(_pressure, t == PenTool.Kalem);
@@ -195,6 +199,7 @@ public class PenBar : Border
     static Button ActionButton(string glyph, string tip, Action click)
     {
         var b = UI.IconButton(glyph, tip);
+        b.SetResourceReference(Control.ForegroundProperty, ThemeKeys.ToolbarText);
         b.Click += (_, _) => click();
         return b;
     }
