@@ -44,7 +44,6 @@ public class BrowserTab
         row.Children.Add(_busy);
         row.Children.Add(_title);
         Header.Child = row;
-        Header.ToolTip = Title;
         Header.MouseLeftButtonDown += (_, _) => _owner.SelectTab(this);
         UpdateHeader();
         SetActive(false);

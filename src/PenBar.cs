@@ -183,7 +183,7 @@ public class PenBar : Border
         if (t == PenTool.Sec && restyle is { } what) _layer.RestyleSelection(what, _opt);
     }
 
-    static void Show(UIElement? e, bool on) { if (e != null) e.Visibility = on ? Visibility.Visible : Visibility.Collapsed; }
+    static void Show(UIElement e, bool on) => e.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
 
     static StackPanel Group(params UIElement[] items)
     {
