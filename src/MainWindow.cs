@@ -1964,8 +1964,14 @@ public class MainWindow : Window
         tools.Items.Add(adItem);
         tools.Items.Add(Item("Reklam _listelerini güncelle", "", UpdateAdListsAsync));
         tools.Items.Add(new Separator());
-        tools.Items.Add(Item("_Ayarlar...", "",
-            () => new SettingsWindow(_current?.Url) { Owner = this }.ShowDialog()));
+        tools.Items.Add(Item("_Ayarlar...", "", async () =>
+        {
+            // OK hands the saved choices on to the open tabs, as the menu switches do.
+            if (new SettingsWindow(_current?.Url) { Owner = this }.ShowDialog() != true) return;
+            SetSavePasswords(Storage.Settings.SavePasswords);
+            SetVideoBack(Storage.Settings.VideoBack);
+            await ReloadAllAsync();
+        }));
         tools.Items.Add(Item("Bu sayfayı _ana sayfa yap", "", () =>
         {
             if (string.IsNullOrEmpty(_current?.Url)) return;

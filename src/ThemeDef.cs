@@ -54,7 +54,6 @@ public sealed record ThemeDef
     public static readonly List<ThemeDef> All = new()
     {
         Alrinia,
-        AlriniaHoliday,
         Plain("Deniz", 0x1F5F9E, 0xCFE2F3, 0xF28C28, grad: true),
         Plain("Orman", 0x2E6B3A, 0xD5E8D4, 0xE0A526, grad: true),
         Plain("Gül", 0xB03A6A, 0xF6DCE6, 0x7A2E8E, grad: true),

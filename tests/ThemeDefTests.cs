@@ -7,7 +7,7 @@ public class ThemeDefTests
     public void FindsOfferedThemesAndNothingElse()
     {
         Assert.True(ThemeDef.Find("ALRINIA")!.IsAlrinia);
-        Assert.Same(ThemeDef.AlriniaHoliday, ThemeDef.Find(ThemeDef.AlriniaHoliday.Name));
+        Assert.Null(ThemeDef.Find(ThemeDef.AlriniaHoliday.Name));
         Assert.True(ThemeDef.AlriniaHoliday.IsAlrinia && ThemeDef.AlriniaHoliday.IsHoliday);
         Assert.Null(ThemeDef.Find("Böyle bir tema yok"));
         Assert.Null(ThemeDef.Find(null));
