@@ -173,10 +173,10 @@ public class MainWindow : Window
     private readonly TextBox _findBox = new();
     private readonly TextBlock _findCount = new();
     /// <summary>
-    /// The CoreWebView2 whose find events have been subscribed. StartFindAsync compares against it
-    /// so each core gets its count handlers only once.
+    /// The CoreWebView2s whose find events have been subscribed. StartFindAsync adds to it, so
+    /// each core gets its count handlers only once, however often the user returns to its tab.
     /// </summary>
-    private CoreWebView2? _findHooked;
+    private readonly HashSet<CoreWebView2> _findHooked = new();
     private bool _fullScreen;
     /// <summary>
     /// Window state recorded on entering full screen and restored on leaving. It is only meaningful
@@ -1256,7 +1256,7 @@ public class MainWindow : Window
         // The clipboard copy comes first; the image also becomes the pending shot, replacing any
         // earlier unsaved one. The hide timer is stopped so a fresh image is not hidden by a
         // countdown from the last save.
-        SetClipboardImage(img);
+        bool copied = SetClipboardImage(img);
         _pendingShot = img;
         _shotHideTimer?.Stop();
 
@@ -1264,20 +1264,21 @@ public class MainWindow : Window
         _shotThumb.Visibility = Visibility.Visible;
         _shotButtons.Visibility = Visibility.Visible;
         _shotOpenFolder.Visibility = Visibility.Collapsed;
-        _shotInfo.Text = "Panoya kopyalandı.\nCtrl+V ile yapıştır.";
+        _shotInfo.Text = copied ? "Panoya kopyalandı.\nCtrl+V ile yapıştır." : "Panoya kopyalanamadı.";
         _shotStrip.Visibility = Visibility.Visible;
     }
 
     // Pano başka bir program tarafından kısa süreliğine açık tutulabiliyor; deneyip yeniden denemek gerekli
-    private static void SetClipboardImage(BitmapSource img)
+    private static bool SetClipboardImage(BitmapSource img)
     {
         // Up to five tries with 60 ms sleeps, blocking the UI thread for at most about 300 ms.
-        // After the fifth COMException it returns without copying and without telling the user.
+        // After the fifth COMException it returns false, and the strip says the copy failed.
         for (int attempt = 0; attempt < 5; attempt++)
         {
-            try { Clipboard.SetImage(img); return; }
+            try { Clipboard.SetImage(img); return true; }
             catch (System.Runtime.InteropServices.COMException) { System.Threading.Thread.Sleep(60); }
         }
+        return false;
     }
 
     private void SaveShot(bool pdf)
@@ -1691,9 +1692,8 @@ public class MainWindow : Window
         }
         // Handlers are attached once per core. Handlers on cores hooked earlier stay attached, and
         // UpdateFindCount ignores them once their tab is no longer current.
-        if (_findHooked != core)
+        if (_findHooked.Add(core))
         {
-            _findHooked = core;
             core.Find.MatchCountChanged += (_, _) => UpdateFindCount(core);
             core.Find.ActiveMatchIndexChanged += (_, _) => UpdateFindCount(core);
         }

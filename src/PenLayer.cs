@@ -227,10 +227,16 @@ public class PenLayer : Grid
     {
         // Negative positions are clamped to the top.
         void Do() => _scroll.ScrollToVerticalOffset(Math.Max(0, y));
-        // Before loading, the scroll is put off until Loaded and then dispatched at Loaded
-        // priority, so the scroll viewer has an extent to scroll within.
+        // Before loading, the scroll is put off until the first Loaded, which detaches the
+        // handler, and then dispatched at Loaded priority, so the scroll viewer has an extent to
+        // scroll within.
         if (IsLoaded) Do();
-        else Loaded += (s, e) => Dispatcher.BeginInvoke((Action)Do, System.Windows.Threading.DispatcherPriority.Loaded);
+        else
+        {
+            RoutedEventHandler? once = null;
+            once = (s, e) => { Loaded -= once; Dispatcher.BeginInvoke((Action)Do, System.Windows.Threading.DispatcherPriority.Loaded); };
+            Loaded += once;
+        }
     }
 
     // ------------- Kaydırma aracı -------------

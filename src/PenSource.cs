@@ -251,18 +251,18 @@ public class PdfView : Grid
         var v = new PdfView();
         v.Loaded += (_, _) => v._dpi = VisualTreeHelper.GetDpi(v).DpiScaleX;
         // The PDF API loads from a StorageFile, so the bytes are wrapped in a streamed file whose
-        // callback writes them.
+        // callback writes them; disposing the request tells the file that the data is complete.
         var file = await Windows.Storage.StorageFile.CreateStreamedFileAsync(
-            "view.pdf", (stream) => { stream.WriteAsync(bytes.AsBuffer()).AsTask().Wait(); stream.FlushAsync().AsTask().Wait(); }, null);
+            "view.pdf", (stream) => { using (stream) { stream.WriteAsync(bytes.AsBuffer()).AsTask().Wait(); stream.FlushAsync().AsTask().Wait(); } }, null);
         v._doc = await PdfDocument.LoadFromFileAsync(file);
         double y = Gap;
         for (uint i = 0; i < v._doc.PageCount; i++)
         {
             using var pg = v._doc.GetPage(i);
             var sz = pg.Size;                                      // 96 DIP/inç cinsinden
-            // The scale fits the page width plus two gaps into width: width 800 and a 612-wide
-            // page give k = 800/640 = 1.25, so a 792-tall page becomes 990.
-            double k = width / (sz.Width + Gap * 2);
+            // The scale fits the page width into width, keeping its shape: width 800 and a
+            // 612-wide page give k = 800/612 ≈ 1.307, so a 792-tall page becomes about 1035.
+            double k = width / sz.Width;
             double h = Math.Max(1, sz.Height * k);
             var img = new Image { Width = width, Height = h, Stretch = Stretch.Fill };
             RenderOptions.SetBitmapScalingMode(img, BitmapScalingMode.NearestNeighbor);
@@ -326,6 +326,7 @@ public class PdfView : Grid
             var opts = new PdfPageRenderOptions { DestinationWidth = (uint)Math.Max(100, _pageWidth * Math.Max(1, _dpi)) };
             using var mem = new InMemoryRandomAccessStream();
             await page.RenderToStreamAsync(mem, opts);
+            mem.Seek(0);
             using var stream = mem.AsStreamForRead();
             // OnLoad decodes fully before the using block disposes the stream.
             var bi = new BitmapImage(); bi.BeginInit(); bi.CacheOption = BitmapCacheOption.OnLoad; bi.StreamSource = stream; bi.EndInit();

@@ -147,6 +147,13 @@ public class Ruler : FrameworkElement
         e.Handled = true;
     }
 
+    // A capture lost mid-drag (another window, for example) ends the move or turn as well.
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    {
+        _moving = _rotating = false;
+        base.OnLostMouseCapture(e);
+    }
+
     protected override void OnMouseWheel(MouseWheelEventArgs e)
     {
         // Each wheel notch turns the ruler 1° around its centre. A positive delta gives -1, which

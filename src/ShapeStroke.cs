@@ -90,10 +90,10 @@ namespace NorbeNor
                             if (HeadAtStart) start += dir * setback;
                         }
                     }
-                    // The figure is filled only when a Fill colour exists; for Ok only the last
-                    // point is replaced by the pulled-back end, and the moved start enters through
-                    // BeginFigure.
-                    c.BeginFigure(start, Fill != null, Closed);
+                    // Closed figures are filled, so their inside takes part in hit tests, and only a
+                    // Fill colour paints it; for Ok only the last point is replaced by the
+                    // pulled-back end, and the moved start enters through BeginFigure.
+                    c.BeginFigure(start, Closed, Closed);
                     for (int i = 1; i < pts.Count; i++)
                         c.LineTo(Kind == ShapeKind.Ok && i == pts.Count - 1 ? end : (Point)pts[i], true, true);
                 }

@@ -165,10 +165,10 @@ public static class Updater
                 psi.ArgumentList.Add("-xf"); psi.ArgumentList.Add(file);
                 psi.ArgumentList.Add("-C");  psi.ArgumentList.Add(dir);
                 using var p = Process.Start(psi);
-                // Standard error is read asynchronously while standard output is drained, so
-                // neither pipe can fill up and block tar.
+                // Both pipes are drained asynchronously, so neither can fill up and block tar and
+                // the wait below keeps its timeout.
                 var err = p.StandardError.ReadToEndAsync();
-                p.StandardOutput.ReadToEnd();
+                _ = p.StandardOutput.ReadToEndAsync();
                 // Waits at most 120 seconds (120_000 ms); on timeout the process is killed and a
                 // message is returned.
                 if (!p.WaitForExit(120_000)) { try { p.Kill(); } catch { } return "Süre doldu."; }
