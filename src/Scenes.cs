@@ -84,7 +84,7 @@ internal sealed class Scenes
     }
 
     /// <summary>Path builder of closed, filled figures.</summary>
-    private sealed class PathB
+    private sealed class PathBuilder
     {
         /// <summary>
         /// Nonzero filling keeps self-overlapping outlines, such as wobbly blobs, solid instead of
@@ -160,14 +160,14 @@ internal sealed class Scenes
         c.DrawRectangle(b, null, new Rect(0, 0, w, h));
     }
 
-    private void FillPath(PathB p) => c.DrawGeometry(_brush, null, p.Done());
+    private void FillPath(PathBuilder p) => c.DrawGeometry(_brush, null, p.Done());
 
     /// <summary>
     /// Takes alternating x, y values for one closed polygon; an odd trailing value is ignored.
     /// </summary>
     private void Fill(params double[] xy)
     {
-        var p = new PathB();
+        var p = new PathBuilder();
         p.MoveTo(xy[0], xy[1]);
         for (int i = 2; i + 1 < xy.Length; i += 2) p.LineTo(xy[i], xy[i + 1]);
         FillPath(p);
@@ -205,7 +205,7 @@ internal sealed class Scenes
         // Three random phases make each blob's outline different, which also advances the shared
         // seed.
         double p1 = Rnd() * 6.28, p2 = Rnd() * 6.28, p3 = Rnd() * 6.28;
-        var p = new PathB();
+        var p = new PathBuilder();
         for (int i = 0; i < n; i++)
         {
             double a = i * 6.283 / n;
@@ -249,7 +249,7 @@ internal sealed class Scenes
     private void Star(double cx, double cy, double r1, double r2, int n, int col, double rot)
     {
         Color(col);
-        var p = new PathB();
+        var p = new PathBuilder();
         for (int i = 0; i < 2 * n; i++)
         {
             // Outer and inner radii alternate every π/n, so n = 5 gives ten vertices 36° apart.
@@ -280,7 +280,7 @@ internal sealed class Scenes
     {
         int S = 14;
         double cos = Math.Cos(ang), sin = Math.Sin(ang);
-        var p = new PathB();
+        var p = new PathBuilder();
         for (int i = 0; i <= S; i++)
         {
             double u = (double)i / S;
@@ -318,7 +318,7 @@ internal sealed class Scenes
         // when d exceeds 2r.
         double a = Math.Atan2(Math.Sqrt(Math.Max(0, r * r - (d / 2) * (d / 2))), d / 2);
         int S = 40;
-        var p = new PathB();
+        var p = new PathBuilder();
         for (int i = 0; i <= S; i++) // outer arc
         {
             // Runs the long way around the main circle, from a to 2π - a, skipping the part
@@ -398,9 +398,9 @@ internal sealed class Scenes
     }
 
     /// <summary>Filled sine band closed along the bottom edge.</summary>
-    private PathB Wave(double w, double h, double y0, double amp, double period, double phase, double step)
+    private PathBuilder Wave(double w, double h, double y0, double amp, double period, double phase, double step)
     {
-        var p = new PathB();
+        var p = new PathBuilder();
         // Starting and ending on the bottom edge makes the closed figure fill everything below the
         // wave.
         p.MoveTo(0, h);
@@ -423,7 +423,7 @@ internal sealed class Scenes
         // below the bottom.
         for (int i = -(int)Math.Ceiling(w * 0.4 / wavelen) - 2; i * wavelen < h + wavelen; i++)
         {
-            var p = new PathB();
+            var p = new PathBuilder();
             // Per-stripe base thickness between 0.22 and 0.50 of the wavelength, fixed for each
             // row by sin(i·2.3).
             double center = wavelen * (0.36 + 0.14 * Math.Sin(i * 2.3));
@@ -524,7 +524,7 @@ internal sealed class Scenes
     private void Arc(double cx, double cy, double r, double th, double a0, double a1, int col)
     {
         int S = 12;
-        var o = new PathB();
+        var o = new PathBuilder();
         // The inner edge points are stored so they can be traced in reverse after the outer edge.
         double[] ix = new double[S + 1], iy = new double[S + 1];
         for (int i = 0; i <= S; i++)
@@ -593,9 +593,9 @@ internal sealed class Scenes
         double ground = h - 14 * k;
         // Rebuilt for each use because Done freezes the builder's geometry; both calls give the
         // same outline, since nothing in it is random.
-        PathB Ground()
+        PathBuilder Ground()
         {
-            var p = new PathB();
+            var p = new PathBuilder();
             p.MoveTo(0, h);
             for (int i = 0; i <= 40; i++)
             {
@@ -667,20 +667,20 @@ internal sealed class Scenes
         int[] bands = { 0xFFC107, 0xFF9800, 0xF4511E, 0xFFB300, 0xE53935, 0xFB8C00 };
         Color(0xFFB300); Rect(w, h);
         double wav = 46 * k;
-        // i2 places the bands and starts far enough above zero to cover the top-right corner,
+        // row places the bands and starts far enough above zero to cover the top-right corner,
         // since bands slope down 0.42 per unit of x; i counts from 0 to pick colours.
-        int i2 = -(int)Math.Ceiling(w * 0.5 / wav) - 2;
-        for (int i = 0; i2 * wav < h + wav; i++, i2++)
+        int row = -(int)Math.Ceiling(w * 0.5 / wav) - 2;
+        for (int i = 0; row * wav < h + wav; i++, row++)
         {
-            var p = new PathB();
+            var p = new PathBuilder();
             bool first = true;
             for (double x = 0; x <= w + 8 * k; x += 8 * k)
             {
-                double y = i2 * wav + x * 0.42 + 8 * k * Math.Sin(x / (60 * k) + i2);
+                double y = row * wav + x * 0.42 + 8 * k * Math.Sin(x / (60 * k) + row);
                 if (first) { p.MoveTo(x, y); first = false; } else p.LineTo(x, y);
             }
             for (double x = Math.Floor((w + 8 * k) / (8 * k)) * 8 * k; x >= 0; x -= 8 * k)
-                p.LineTo(x, i2 * wav + x * 0.42 + 8 * k * Math.Sin(x / (60 * k) + i2) + wav + 1);
+                p.LineTo(x, row * wav + x * 0.42 + 8 * k * Math.Sin(x / (60 * k) + row) + wav + 1);
             Color(bands[((i % bands.Length) + bands.Length) % bands.Length]);
             FillPath(p);
         }
@@ -713,8 +713,8 @@ internal sealed class Scenes
         int[] hues = { 0x5D3A1A, 0x7B4A1E, 0xB8860B, 0xC99A06, 0x8B4513, 0xA0522D };
         {
             // Scattered leaves: one per (38k)² of area.
-            int go = (int)(w * h / Math.Pow(38 * k, 2));
-            for (int i = 0; i < go; i++)
+            int scattered = (int)(w * h / Math.Pow(38 * k, 2));
+            for (int i = 0; i < scattered; i++)
                 Leaf(Rnd() * w, Rnd() * h, (12 + Rnd() * 12) * k, Rnd() * 6.28, hues[(int)(Rnd() * 6) % 6]);
         }
         {
@@ -735,7 +735,7 @@ internal sealed class Scenes
         VGrad(w, h, 0xE8262C, 0xB8161C);
         // White at alpha 46 of 255, about 18% opacity, so the rays lighten the red gradient.
         _brush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(46, 255, 255, 255));
-        ((SolidColorBrush)_brush).Freeze();
+        _brush.Freeze();
         // The rays radiate from a point 40k below the bottom centre, so only their upper parts
         // show.
         double ox = w / 2.0, oy = h + 40 * k;
@@ -784,7 +784,7 @@ internal sealed class Scenes
         Crescent(w - 50 * k, h * 0.45, R, R * 0.55, 0xFFF3B0);
         // Silhouette dune: sine peaks over a smaller wobble, filled from bottom.
         {
-            var p = new PathB();
+            var p = new PathBuilder();
             p.MoveTo(0, h);
             for (double x = 0; x <= w + 5 * k; x += 5 * k)
                 p.LineTo(x, h - 5 * k - 3 * k * Math.Sin(x / (50 * k)) - 2 * k * Math.Sin(x / (21 * k)));
