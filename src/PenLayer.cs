@@ -448,7 +448,7 @@ public class PenLayer : Grid
     public void SetPaper(string name)
     {
         // Only the exact kraft name is kept; any other name falls back to the white paper.
-        _paper = name == "Kraft kâğıt" ? "Kraft kâğıt" : "Beyaz";
+        _paper = name == Paper.Kraft ? Paper.Kraft : Paper.White;
         var b = Paper.Brush(_paper);
         _content.Background = b;
         Background = b;
@@ -463,7 +463,7 @@ public class PenLayer : Grid
         set => Ruler.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private string _paper = "Beyaz";
+    private string _paper = Paper.White;
 
     /// <summary>Vuruş bitince, cetvelin bir kenarı boyunca çizilmişse düz bir çizgiye çevrilir.</summary>
     private void OnStrokeCollected(object? sender, InkCanvasStrokeCollectedEventArgs e)
@@ -655,7 +655,7 @@ public class PenLayer : Grid
         tb.Tag = o.Border;                                // çerçeve açık mı (damgalarken okunur)
         tb.BorderBrush = o.Border ? new SolidColorBrush(o.WithAlpha(o.BorderColor))
                                   : new SolidColorBrush(Color.FromArgb(110, 120, 120, 120));
-        tb.Padding = new Thickness(Math.Max(0, 4.0));
+        tb.Padding = new Thickness(4);
     }
 
     private void StartText(Point topLeft, string text, double? width)
@@ -734,15 +734,14 @@ public class PenLayer : Grid
             // Forces layout so ActualWidth and ActualHeight match the current text.
             tb.UpdateLayout();
             double w = tb.ActualWidth > 0 ? tb.ActualWidth : tb.Width;
-            object? tg = tb.Tag;
-            bool border = tg is bool tbr && tbr;
+            bool border = tb.Tag is true;
             double bw = border ? Math.Max(1, tb.BorderThickness.Left) : 0;
             var color = (tb.Foreground as SolidColorBrush)?.Color ?? _opt.Color;
             Color? fill = tb.Background is SolidColorBrush fb && fb.Color.A > 0 ? fb.Color : null;
             Color? bcol = border ? (tb.BorderBrush as SolidColorBrush)?.Color : null;
             bool bold = tb.FontWeight == FontWeights.Bold;
             // Padding is 6 plus the border: border 2 on a 280-wide box formats the text to 264.
-            double pad = 6 + bw;   // iç boşluk + çerçeve
+            double pad = TextStroke.Pad + bw;   // iç boşluk + çerçeve
             var ft = TextStroke.Format(text, tb.FontSize, bold, Brushes.Black, w - pad * 2, 1);
             // The stamp is at least as tall as the box was.
             double h = Math.Max(tb.ActualHeight, ft.Height + pad * 2);
@@ -772,7 +771,7 @@ public class PenLayer : Grid
         // During a rotation OnRotateMove places the handle, so it is not moved back here.
         if (_rotating) return;
         var b = Ink.GetSelectionBounds();
-        Canvas.SetLeft(_rotate, (b.X + b.Width / 2) - 13);
+        Canvas.SetLeft(_rotate, (b.X + b.Width / 2) - RotateHandle.R);
         // Placed 40 above the selection's top, clamped to 0 so it stays inside the content.
         Canvas.SetTop(_rotate, Math.Max(0, b.Y - 40));
         _rotate.Visibility = Visibility.Visible;
@@ -810,8 +809,8 @@ public class PenLayer : Grid
         // Points are transformed in place; false leaves the stylus tip shape unrotated.
         foreach (var s in Ink.GetSelectedStrokes()) s.Transform(m, false);
         _rotApplied = angle;
-        Canvas.SetLeft(_rotate, p.X - 13);
-        Canvas.SetTop(_rotate, p.Y - 13);
+        Canvas.SetLeft(_rotate, p.X - RotateHandle.R);
+        Canvas.SetTop(_rotate, p.Y - RotateHandle.R);
         e.Handled = true;
     }
 
@@ -936,10 +935,10 @@ public class PenLayer : Grid
         var sel = Ink.GetSelectedStrokes();
         if (sel.Count == 0) return;
         // Aynı türden art arda değişiklik, hemen önceki adım da buysa ona eklenir.
-        bool kes = _restyleStep is not null && _undo.Count > 0 && _undo.Peek() == _restyleStep
+        bool continueLast = _restyleStep is not null && _undo.Count > 0 && _undo.Peek() == _restyleStep
             && _restyleKind == what;
         var fresh = new StrokeCollection();
-        BeginBatch(kes);
+        BeginBatch(continueLast);
         try
         {
             foreach (var s in sel)

@@ -123,7 +123,7 @@ public class Ruler : FrameworkElement
         {
             // The pivot is the zero mark on the top edge, mapped to board coordinates through the
             // current transform.
-            var center = ((GeneralTransform)RenderTransform).Transform(new Point(Pad, 0));
+            var center = RenderTransform.Transform(new Point(Pad, 0));
             double raw = Math.Atan2(now.Y - center.Y, now.X - center.X) * 180 / Math.PI;
             // This is the knob's angle as seen from the pivot on the unrotated ruler. Subtracting
             // it makes the knob, not the edge, follow the cursor.
@@ -168,7 +168,7 @@ public class Ruler : FrameworkElement
     {
         // This must run while RenderTransform still holds the old angle; callers call
         // UpdateTransform afterwards.
-        var before = ((GeneralTransform)RenderTransform).Transform(local);
+        var before = RenderTransform.Transform(local);
         _angle = angle;
         var m = Matrix.Identity;
         m.Rotate(_angle);

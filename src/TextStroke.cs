@@ -50,8 +50,8 @@ namespace NorbeNor
             // Background and border are set only when their options are on, and the border width
             // reuses the pen size, clamped to at least 1.
             return new TextStroke(corners, da, text, o.FontSize, o.Bold, size,
-                o.Fill ? o.WithAlpha(o.FillColor) : (Color?)null,
-                o.Border ? o.WithAlpha(o.BorderColor) : (Color?)null,
+                o.Fill ? o.WithAlpha(o.FillColor) : null,
+                o.Border ? o.WithAlpha(o.BorderColor) : null,
                 Math.Max(1, o.Size));
         }
 

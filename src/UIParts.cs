@@ -68,8 +68,8 @@ namespace NorbeNor
         {
             // Width is four times the pen size with a floor of 10, and height is 60% of that with
             // a floor of 7: pen 5 gives 20×12, and pen 1 gives 10×7.
-            double h = Math.Max(10, penSize * 4);
-            return new Size(h, Math.Max(7, h * 0.6));
+            double w = Math.Max(10, penSize * 4);
+            return new Size(w, Math.Max(7, w * 0.6));
         }
 
         public void MoveTo(Point center, Size size)
