@@ -77,26 +77,25 @@ public static class PenSource
         double dpi = VisualTreeHelper.GetDpi(t.View).DpiScaleX;
         try
         {
-            var lm = core.CallDevToolsProtocolMethodAsync("Page.getLayoutMetrics", "{}");
             // Sayfanın CSS boyutları — genişlik en çok 4000 px
-            using var doc = JsonDocument.Parse(await lm);
+            using var doc = JsonDocument.Parse(await core.CallDevToolsProtocolMethodAsync("Page.getLayoutMetrics", "{}"));
             var root = doc.RootElement;
             var cs = root.GetProperty("cssContentSize");
             var vp = root.GetProperty("cssVisualViewport");
-            double cssW0 = cs.GetProperty("width").GetDouble(), cssH0 = cs.GetProperty("height").GetDouble();
+            double contentW = cs.GetProperty("width").GetDouble(), contentH = cs.GetProperty("height").GetDouble();
             double clientW = vp.GetProperty("clientWidth").GetDouble();
             double pageY = vp.GetProperty("pageY").GetDouble(), pageX = vp.GetProperty("pageX").GetDouble();
             // The content width is capped at 4000 but never drops below the client width, so a
             // 6000-wide page with client width 1200 gives 4000.
-            double cssW = Math.Max(1, Math.Max(clientW, Math.Min(cssW0, 4000)));
+            double cssW = Math.Max(1, Math.Max(clientW, Math.Min(contentW, 4000)));
             // With dpi 1.5, zoom 1 and cssW 1000, the first limit is 10666.7 and the pixel budget
             // is 6e7/2250 = 26666.7, so maxH is 10666.7.
             double maxH = Math.Min(16000 / (dpi * zoom),                // yükseklik en çok 16000 piksel
                                    6e7 / (cssW * dpi * dpi * zoom * zoom));   // toplam piksel bütçesi
-            double cssH = Math.Max(1, Math.Min(cssH0, maxH));
+            double cssH = Math.Max(1, Math.Min(contentH, maxH));
             // The slice starts a third of its height above the current scroll position, clamped
-            // inside the page. With cssH0 30000, cssH 10666.7 and pageY 15000, clipY is 11444.4.
-            double clipY = cssH0 > cssH ? Math.Clamp(pageY - cssH / 3, 0, cssH0 - cssH) : 0;
+            // inside the page. With contentH 30000, cssH 10666.7 and pageY 15000, clipY is 11444.4.
+            double clipY = contentH > cssH ? Math.Clamp(pageY - cssH / 3, 0, contentH - cssH) : 0;
             // The clip is given in CSS pixels at scale 1, and captureBeyondViewport lets it reach
             // outside the visible area.
             var p = JsonSerializer.Serialize(new
@@ -104,10 +103,10 @@ public static class PenSource
                 format = "jpeg", quality = 92, captureBeyondViewport = true, fromSurface = true,
                 clip = new { x = 0.0, y = clipY, width = cssW, height = cssH, scale = 1.0 }
             });
-            using var doc2 = JsonDocument.Parse(await core.CallDevToolsProtocolMethodAsync("Page.captureScreenshot", p));
+            using var shotDoc = JsonDocument.Parse(await core.CallDevToolsProtocolMethodAsync("Page.captureScreenshot", p));
             // Missing or undecodable data decodes to null and throws, which sends control to the
             // visible-area fallback.
-            var src = Decode(Convert.FromBase64String(doc2.RootElement.GetProperty("data").GetString() ?? ""))
+            var src = Decode(Convert.FromBase64String(shotDoc.RootElement.GetProperty("data").GetString() ?? ""))
                       ?? throw new InvalidOperationException();
             // The image is shown at CSS size times zoom so it lines up with the page as the tab
             // displays it.
@@ -214,10 +213,10 @@ public static class PenSource
             if (doc.RootElement.TryGetProperty("result", out var r) && r.TryGetProperty("value", out var v)
                 && v.ValueKind == JsonValueKind.String)
             {
-                var b64 = Convert.FromBase64String(v.GetString()!);
+                var data = Convert.FromBase64String(v.GetString()!);
                 // A result of four bytes or fewer is treated as a failure and falls through to the
                 // direct download.
-                if (b64.Length > 4) return b64;
+                if (data.Length > 4) return data;
             }
         }
         catch { /* yeniden çekme olmadı — doğrudan indir */ }
