@@ -203,7 +203,7 @@ public class MainWindow : Window
         FontSize = 13;
         // The T.* keys are dynamic resource references. Switching themes replaces the resources,
         // and every control bound this way repaints without extra code.
-        SetResourceReference(BackgroundProperty, "T.Window");
+        SetResourceReference(BackgroundProperty, ThemeKeys.Window);
         Icon = Program.AppIcon;
 
         _back = UI.IconButton("\uE72B", "Geri (Alt+Sol ok)", 15);
@@ -224,7 +224,7 @@ public class MainWindow : Window
         var toolbar = new DockPanel { Margin = new Thickness(6, 4, 6, 6), LastChildFill = true };
         foreach (var b in new[] { _back, _forward, _reload, _home })
         {
-            b.SetResourceReference(ForegroundProperty, "T.ToolbarText");
+            b.SetResourceReference(ForegroundProperty, ThemeKeys.ToolbarText);
             DockPanel.SetDock(b, Dock.Left);
             toolbar.Children.Add(b);
         }
@@ -238,8 +238,8 @@ public class MainWindow : Window
             ToolTip = "Ziyaret geçmişini, önbelleği ve indirme geçmişini siler (Ctrl+Shift+Delete)",
             Content = ClearButtonContent("Geçmişi sil")
         };
-        _clear.SetResourceReference(BackgroundProperty, "T.ClearButton");
-        _clear.SetResourceReference(ForegroundProperty, "T.ClearButtonText");
+        _clear.SetResourceReference(BackgroundProperty, ThemeKeys.ClearButton);
+        _clear.SetResourceReference(ForegroundProperty, ThemeKeys.ClearButtonText);
         _clear.Click += (_, _) => ClearHistory();
 
         DockPanel.SetDock(_clear, Dock.Right);
@@ -276,7 +276,7 @@ public class MainWindow : Window
 
         foreach (var b in new[] { _star, _shield, _docx, _shot, _penButton })
         {
-            b.SetResourceReference(ForegroundProperty, "T.ToolbarText");
+            b.SetResourceReference(ForegroundProperty, ThemeKeys.ToolbarText);
             DockPanel.SetDock(b, Dock.Right);
             toolbar.Children.Add(b);
         }
@@ -287,9 +287,9 @@ public class MainWindow : Window
         _address.FontSize = 14;
         _address.BorderThickness = new Thickness(1);
         _address.Margin = new Thickness(6, 0, 4, 0);
-        _address.SetResourceReference(BackgroundProperty, "T.Address");
-        _address.SetResourceReference(ForegroundProperty, "T.AddressText");
-        _address.SetResourceReference(BorderBrushProperty, "T.Border");
+        _address.SetResourceReference(BackgroundProperty, ThemeKeys.Address);
+        _address.SetResourceReference(ForegroundProperty, ThemeKeys.AddressText);
+        _address.SetResourceReference(BorderBrushProperty, ThemeKeys.Border);
         // Enter navigates the typed text. Escape throws away the edit by reloading the current URL
         // into the box and hands focus back to the page.
         _address.KeyDown += (_, e) =>
@@ -308,11 +308,11 @@ public class MainWindow : Window
         toolbar.Children.Add(_address);
 
         var toolbarBar = new Border { Child = toolbar };
-        toolbarBar.SetResourceReference(BackgroundProperty, "T.Toolbar");
+        toolbarBar.SetResourceReference(BackgroundProperty, ThemeKeys.Toolbar);
 
         var newTabButton = UI.IconButton("\uE710", "Yeni sekme (Ctrl+T)", 13);
-        newTabButton.SetResourceReference(BackgroundProperty, "T.TabInactive");
-        newTabButton.SetResourceReference(ForegroundProperty, "T.TabInactiveText");
+        newTabButton.SetResourceReference(BackgroundProperty, ThemeKeys.TabInactive);
+        newTabButton.SetResourceReference(ForegroundProperty, ThemeKeys.TabInactiveText);
         newTabButton.Width = newTabButton.Height = 28;
         newTabButton.Click += async (_, _) => await NewTabAsync();
         // The scroll bar is hidden, so the wheel handler below is the only way to scroll tabs with
@@ -375,7 +375,7 @@ public class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(14, 0, 6, 0) // Menü(ler) ile tema arasında ayraç
         };
-        themeLabel.SetResourceReference(TextBlock.ForegroundProperty, "T.MenuText");
+        themeLabel.SetResourceReference(TextBlock.ForegroundProperty, ThemeKeys.MenuText);
         themeBar.Children.Add(themeLabel);
         BuildThemeBox();
         themeBar.Children.Add(_themeBox);
@@ -417,7 +417,7 @@ public class MainWindow : Window
         // Badge and menu dock left and the theme bar docks right, so the site buttons, added last,
         // fill the gap in the middle.
         var menuBar = new DockPanel();
-        menuBar.SetResourceReference(Panel.BackgroundProperty, "T.Menu");
+        menuBar.SetResourceReference(Panel.BackgroundProperty, ThemeKeys.Menu);
         DockPanel.SetDock(menuBadge, Dock.Left);
         DockPanel.SetDock(_menu, Dock.Left);
         DockPanel.SetDock(themeBar, Dock.Right);
@@ -427,11 +427,11 @@ public class MainWindow : Window
         menuBar.Children.Add(siteBar);
 
         // Üstte menü, altında sekmeler
-        var trio = new DockPanel();
+        var menuAndTabs = new DockPanel();
         DockPanel.SetDock(menuBar, Dock.Top);
-        trio.Children.Add(menuBar);
+        menuAndTabs.Children.Add(menuBar);
         // tabRow has no dock set, so as the last child it fills what menuBar leaves below it.
-        trio.Children.Add(tabRow);
+        menuAndTabs.Children.Add(tabRow);
 
         _ataturk.Child = new Image { Source = Program.Ataturk, Stretch = System.Windows.Media.Stretch.Uniform };
         RenderOptions.SetBitmapScalingMode(_ataturk.Child, BitmapScalingMode.HighQuality);
@@ -445,7 +445,7 @@ public class MainWindow : Window
         _flag.Source = TurkishFlag.Image;
         Grid.SetColumn(_flag, 1);
         Grid.SetColumn(_ataturk, 2);
-        headerInner.Children.Add(trio);
+        headerInner.Children.Add(menuAndTabs);
         headerInner.Children.Add(_flag);
         headerInner.Children.Add(_ataturk);
         // Called once here so the flag is correct at start-up; afterwards OnThemeChanged keeps it
@@ -527,7 +527,7 @@ public class MainWindow : Window
 
     // ---------- Sekmeler ----------
 
-    public async Task<BrowserTab> NewTabAsync() => await AddTabAsync("https://norbenor.yerel/yeni-sekme.html", select: true, focusAddress: true);
+    public async Task<BrowserTab> NewTabAsync() => await AddTabAsync(BlankPage.Url, select: true, focusAddress: true);
 
     /// <summary>
     /// async void, because it is handed out as a plain callback to the site buttons and logos. The
@@ -682,7 +682,7 @@ public class MainWindow : Window
         // button is transparent.
         if (tab?.Pen != null)
         {
-            _penButton.SetResourceReference(BackgroundProperty, "T.ProgramButton");
+            _penButton.SetResourceReference(BackgroundProperty, ThemeKeys.ProgramButton);
         }
         else
         {
@@ -876,7 +876,7 @@ public class MainWindow : Window
         // selection.
         _current?.Pen?.CommitText();
         // Opens the start page in a new tab and then enters pen mode on it with a blank surface.
-        if (await AddTabAsync("https://norbenor.yerel/yeni-sekme.html", select: true) == null) return;
+        if (await AddTabAsync(BlankPage.Url, select: true) == null) return;
         await EnterPenAsync(blank: true);
     }
 
@@ -1188,9 +1188,9 @@ public class MainWindow : Window
 
         _shotStrip.Child = panel;
         _shotStrip.BorderThickness = new Thickness(1, 0, 0, 0);
-        _shotStrip.SetResourceReference(BackgroundProperty, "T.Toolbar");
-        _shotStrip.SetResourceReference(BorderBrushProperty, "T.Border");
-        _shotStrip.SetResourceReference(TextElement.ForegroundProperty, "T.ToolbarText");
+        _shotStrip.SetResourceReference(BackgroundProperty, ThemeKeys.Toolbar);
+        _shotStrip.SetResourceReference(BorderBrushProperty, ThemeKeys.Border);
+        _shotStrip.SetResourceReference(TextElement.ForegroundProperty, ThemeKeys.ToolbarText);
         _shotStrip.Visibility = Visibility.Collapsed;
     }
 
@@ -1665,8 +1665,8 @@ public class MainWindow : Window
         panel.Children.Add(close);
 
         _findBar.Child = panel;
-        _findBar.SetResourceReference(BackgroundProperty, "T.Toolbar");
-        _findBar.SetResourceReference(TextElement.ForegroundProperty, "T.ToolbarText");
+        _findBar.SetResourceReference(BackgroundProperty, ThemeKeys.Toolbar);
+        _findBar.SetResourceReference(TextElement.ForegroundProperty, ThemeKeys.ToolbarText);
         _findBar.Visibility = Visibility.Collapsed;
     }
 
@@ -1744,7 +1744,7 @@ public class MainWindow : Window
         if (AddressHasFocus)
         {
             // The address box wins if both report focus; otherwise the find box is used.
-            var box = _address.IsKeyboardFocusWithin ? _address : (System.Windows.Controls.TextBox)_findBox;
+            var box = _address.IsKeyboardFocusWithin ? _address : _findBox;
             switch (command)
             {
                 case "cut": box.Cut(); return;
@@ -1854,7 +1854,7 @@ public class MainWindow : Window
             // null current theme counts as "ALRINIA".
             foreach (var name in ThemeDef.All.Select(t => t.Name))
             {
-                var current = ThemeManager.Current?.Name ?? "ALRINIA";
+                var current = ThemeManager.Current?.Name ?? ThemeManager.DefaultName;
                 var item = new MenuItem
                 {
                     Header = name.Replace("_", "__"),
@@ -2002,7 +2002,7 @@ public class MainWindow : Window
             // The cast holds because every top-level header above was set as a string before this
             // loop.
             var header = new AccessText { Text = (string)top.Header! };
-            header.SetResourceReference(AccessText.ForegroundProperty, "T.MenuText");
+            header.SetResourceReference(AccessText.ForegroundProperty, ThemeKeys.MenuText);
             top.Header = header;
             _menu.Items.Add(top);
         }
@@ -2054,7 +2054,7 @@ public class MainWindow : Window
         // The guard flag is set around the selection change. A name with no matching item leaves
         // the box with no selection.
         _syncingTheme = true;
-        string cur = ThemeManager.Current?.Name ?? "ALRINIA";
+        string cur = ThemeManager.Current?.Name ?? ThemeManager.DefaultName;
         _themeBox.SelectedItem = _themeBox.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == cur);
         _syncingTheme = false;
     }
@@ -2091,7 +2091,7 @@ public class MainWindow : Window
         var t = ThemeManager.Current;
         // A theme without a pattern, or no theme at all, uses the plain window brush as a dynamic
         // resource.
-        if (t == null || t.Pattern == 0) { _header.SetResourceReference(BackgroundProperty, "T.Window"); return; }
+        if (t == null || t.Pattern == 0) { _header.SetResourceReference(BackgroundProperty, ThemeKeys.Window); return; }
         // The bitmap is at least 400×60: before layout ActualWidth is 0 and gives 400, and a width
         // of 1279.4 is rounded up to 1280.
         int w = (int)Math.Ceiling(Math.Max(_header.ActualWidth, 400));

@@ -33,9 +33,7 @@ public static class Program
             // Otomatik oynatılan videolar (deprem simülatörü, ısı patlaması,
             // hidrolik baskı...) pencere arkaya geçse ya da arka sekmeye atlansa da
             // oynamaya devam etsin diye arka plan kısıtlarını kaldırıyoruz.
-            "--disable-background-media-suspend --disable-renderer-backgrounding " +
-            "--disable-background-timer-throttling --disable-backgrounding-occluded-windows " +
-            "--disable-features=BackgroundVideoPauseOptimization"));
+            VideoBack.BrowserArguments));
 
     static ImageSource? _icon;
     /// <summary>
@@ -144,24 +142,24 @@ public static class Program
     public static void ApplyDefaultColors(ResourceDictionary r)
     {
         // Each key gets a frozen brush built from a hex RGB literal.
-        r["T.Window"] = Brush(0xDEDEDB);
-        r["T.Menu"] = Brush(0xF3F3F1);
-        r["T.MenuText"] = Brush(0x222222);
-        r["T.Toolbar"] = Brush(0xF9F9F8);
-        r["T.ToolbarText"] = Brush(0x2A2A2A);
-        r["T.TabActive"] = Brush(0xF9F9F8);
-        r["T.TabInactive"] = Brush(0xCFCFCB);
-        r["T.TabText"] = Brush(0x222222);
-        r["T.TabInactiveText"] = Brush(0x333333);
-        r["T.ProgramButton"] = Brush(0xE6E6E3);
-        r["T.ProgramButtonText"] = Brush(0x222222);
-        r["T.SiteButton"] = Brush(0xC4C4C4);
-        r["T.SiteButtonText"] = Brush(0x222222);
-        r["T.Address"] = Brush(0xFFFFFF);
-        r["T.AddressText"] = Brush(0x1A1A1A);
-        r["T.Border"] = Brush(0xB9B9B4);
-        r["T.ClearButton"] = Brush(0xD2141C);
-        r["T.ClearButtonText"] = Brush(0xFFFFFF);
+        r[ThemeKeys.Window] = Brush(0xDEDEDB);
+        r[ThemeKeys.Menu] = Brush(0xF3F3F1);
+        r[ThemeKeys.MenuText] = Brush(0x222222);
+        r[ThemeKeys.Toolbar] = Brush(0xF9F9F8);
+        r[ThemeKeys.ToolbarText] = Brush(0x2A2A2A);
+        r[ThemeKeys.TabActive] = Brush(0xF9F9F8);
+        r[ThemeKeys.TabInactive] = Brush(0xCFCFCB);
+        r[ThemeKeys.TabText] = Brush(0x222222);
+        r[ThemeKeys.TabInactiveText] = Brush(0x333333);
+        r[ThemeKeys.ProgramButton] = Brush(0xE6E6E3);
+        r[ThemeKeys.ProgramButtonText] = Brush(0x222222);
+        r[ThemeKeys.SiteButton] = Brush(0xC4C4C4);
+        r[ThemeKeys.SiteButtonText] = Brush(0x222222);
+        r[ThemeKeys.Address] = Brush(0xFFFFFF);
+        r[ThemeKeys.AddressText] = Brush(0x1A1A1A);
+        r[ThemeKeys.Border] = Brush(0xB9B9B4);
+        r[ThemeKeys.ClearButton] = Brush(0xD2141C);
+        r[ThemeKeys.ClearButtonText] = Brush(0xFFFFFF);
     }
 
     public static SolidColorBrush Brush(int rgb)

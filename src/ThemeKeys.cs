@@ -1,8 +1,7 @@
 /*
- * Names the resource keys that ThemeManager.Apply fills with brushes, so other code can look them
- * up without retyping the strings. Each constant matches a key written there, and a key renamed in
- * only one place leaves that resource unset. Toolbar and TabActive share one brush, and so do
- * ToolbarText and TabText.
+ * Names the resource keys that Program.ApplyDefaultColors and ThemeManager.Apply fill with
+ * brushes, so the windows look them up without retyping the strings. Toolbar and TabActive share
+ * one brush, and so do ToolbarText and TabText.
  */
 namespace NorbeNor;
 

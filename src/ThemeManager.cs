@@ -38,38 +38,38 @@ public static class ThemeManager
         // Colours are 0xRRGGBB ints. Patterned themes get the header colour at alpha 217 (about
         // 85%). Pattern 9 and ALRINIA themes get a solid header. All other themes get a
         // top-to-bottom gradient that ends halfway to Header2 when Grad is set.
-        res["T.Menu"] = t.Pattern == 9 || t.IsAlrinia ? B(t.Header)
+        res[ThemeKeys.Menu] = t.Pattern == 9 || t.IsAlrinia ? B(t.Header)
             : t.Pattern > 0 ? Frozen(new SolidColorBrush(Color.FromArgb(217, (byte)(t.Header >> 16), (byte)(t.Header >> 8), (byte)t.Header)))
             : Vertical(t.Header, t.Grad ? ThemeDef.Mix(t.Header, t.Header2, .5) : t.Header);
-        res["T.MenuText"] = B(t.HeaderText);
-        res["T.Window"] = t.Radial
+        res[ThemeKeys.MenuText] = B(t.HeaderText);
+        res[ThemeKeys.Window] = t.Radial
             ? new RadialGradientBrush(ThemeDef.ToColor(t.Body), ThemeDef.ToColor(t.Body2))
               { Center = new(.5, 0), GradientOrigin = new(.5, 0), RadiusX = .9, RadiusY = 3 }
             : Vertical(t.Body, t.Grad ? ThemeDef.Mix(t.Body, t.Body2, .6) : t.Body);
 
-        res["T.Toolbar"] = res["T.TabActive"] = B(t.Num);
-        res["T.ToolbarText"] = res["T.TabText"] = B(t.NumText);
-        res["T.TabInactive"] = B(t.HeaderBtn);
-        res["T.TabInactiveText"] = B(t.HeaderBtnText);
+        res[ThemeKeys.Toolbar] = res[ThemeKeys.TabActive] = B(t.Num);
+        res[ThemeKeys.ToolbarText] = res[ThemeKeys.TabText] = B(t.NumText);
+        res[ThemeKeys.TabInactive] = B(t.HeaderBtn);
+        res[ThemeKeys.TabInactiveText] = B(t.HeaderBtnText);
 
-        res["T.Address"] = B(t.LcdBg);
-        res["T.AddressText"] = B(t.LcdText);
-        res["T.Border"] = B(t.LcdFrame);
+        res[ThemeKeys.Address] = B(t.LcdBg);
+        res[ThemeKeys.AddressText] = B(t.LcdText);
+        res[ThemeKeys.Border] = B(t.LcdFrame);
 
         // When the clear button colour equals the toolbar colour, its fill and text colours swap
         // so it still stands out against the toolbar.
         var flipped = t.Orange == t.Num;
-        res["T.ClearButton"] = B(flipped ? t.OrangeText : t.Orange);
-        res["T.ClearButtonText"] = B(flipped ? t.Orange : t.OrangeText);
-        res["T.ProgramButton"] = B(t.Op);
-        res["T.ProgramButtonText"] = B(t.OpText);
+        res[ThemeKeys.ClearButton] = B(flipped ? t.OrangeText : t.Orange);
+        res[ThemeKeys.ClearButtonText] = B(flipped ? t.Orange : t.OrangeText);
+        res[ThemeKeys.ProgramButton] = B(t.Op);
+        res[ThemeKeys.ProgramButtonText] = B(t.OpText);
 
         // Site buttons use the body colour shifted by -0.15 when the body's luminance is above
         // 0.55, and by +0.15 otherwise. The text is then 0x222222 on a light result and white on a
         // dark one.
         var page = ThemeDef.Lum(t.Body) > .55 ? ThemeDef.Shade(t.Body, -.15) : ThemeDef.Shade(t.Body, .15);
-        res["T.SiteButton"] = B(page);
-        res["T.SiteButtonText"] = B(ThemeDef.Lum(page) > .55 ? 0x222222 : 0xFFFFFF);
+        res[ThemeKeys.SiteButton] = B(page);
+        res[ThemeKeys.SiteButtonText] = B(ThemeDef.Lum(page) > .55 ? 0x222222 : 0xFFFFFF);
         Storage.SaveSettings();
         Changed?.Invoke();
     }
@@ -86,7 +86,7 @@ public static class ThemeManager
             // it is.
             if (Current?.IsAlrinia != true) return;
             bool holiday = NationalDays.Today() is not null;
-            if (Current.IsHoliday != holiday) Apply("ALRINIA");
+            if (Current.IsHoliday != holiday) Apply(DefaultName);
         };
         _dayTimer.Start();
     }
@@ -108,8 +108,7 @@ public static class ThemeManager
         if (t.IsAlrinia) return new ImageBrush(Program.Mark) { Stretch = Stretch.Uniform };
         if (t.Pattern > 0)
         {
-            var b = new ImageBrush(Scenes.Render(t.Pattern, 28, 28, .35)) { Stretch = Stretch.UniformToFill };
-            return b;
+            return new ImageBrush(Scenes.Render(t.Pattern, 28, 28, .35)) { Stretch = Stretch.UniformToFill };
         }
         var g = new LinearGradientBrush(ThemeDef.ToColor(t.Header), ThemeDef.ToColor(t.Body), 90);
         g.Freeze(); return g;
