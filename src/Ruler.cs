@@ -241,10 +241,10 @@ public class Ruler : FrameworkElement
         dc.DrawText(label, new Point(Pad, h - label.Height - 6));
 
         // Döndürme tutamacı
-        var hb = Knob;
-        dc.DrawEllipse(new SolidColorBrush(PenAccent.Color), new Pen(Brushes.White, 2), hb, 13, 13);
+        var knob = Knob;
+        dc.DrawEllipse(new SolidColorBrush(PenAccent.Color), new Pen(Brushes.White, 2), knob, 13, 13);
         var glyph = new FormattedText("↻", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
             new Typeface("Segoe UI Symbol"), 16, Brushes.White, pixelsPerDip);
-        dc.DrawText(glyph, new Point(hb.X - glyph.Width / 2, hb.Y - glyph.Height / 2));
+        dc.DrawText(glyph, new Point(knob.X - glyph.Width / 2, knob.Y - glyph.Height / 2));
     }
 }
